@@ -89,8 +89,8 @@ namespace ImageWebApp
         {
             string strUrl = strURLFile;
             strUrl = strUrl.Replace(UrlRoot, ImgRoot);
-            strUrl = strUrl.Replace('/', '\\');
-            strUrl = strUrl.Replace("Result2.aspx?result=", "");
+            strUrl = strUrl.Replace('/', System.IO.Path.DirectorySeparatorChar);
+            strUrl = strUrl.Replace("GetImage.aspx?img=", "");
             return strUrl;
 
         }
