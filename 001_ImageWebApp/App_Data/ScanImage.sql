@@ -22,6 +22,7 @@ create index ix_ScanImage_Awb on ScanImage (Awb);
 create procedure sp_img_QueryScanImage(awb varchar, awbType varchar, queryOrg varchar, beginDate varchar,
     endDate varchar, currPage int, recordsPerPage int, inout totalRecords int, inout result refcursor default null)
 language plpgsql as $$
+#variable_conflict use_variable
 begin
     create temp table if not exists matched on commit drop as
         select * from ScanImage s
