@@ -20,7 +20,7 @@ namespace ImageWebApp
         public System.Data.SqlClient.SqlDataAdapter oAdp;
         public string DBConnectionString = System.Configuration.ConfigurationManager.AppSettings["dbConnectionString"];
         public string UrlRoot = "../Images";
-        public string ImgRoot = System.Configuration.ConfigurationManager.AppSettings["ImageRoot"];
+        public string ImgRoot = System.IO.Path.GetFullPath(System.Configuration.ConfigurationManager.AppSettings["ImageRoot"]);
 
         /// <summary>
         /// 初始化时的事件句柄

@@ -18,7 +18,7 @@ namespace ImageWebApp
         public string DBConnectionString = ConfigurationManager.AppSettings["dbConnectionString"];
         public string UrlRoot = "../Images";
         public string ConvertTiff = ConfigurationManager.AppSettings["convertTiff"];
-        public string ImgRoot = ConfigurationManager.AppSettings["ImageRoot"];
+        public string ImgRoot = Path.GetFullPath(ConfigurationManager.AppSettings["ImageRoot"]);
 
         private int imgwidth = int.Parse(ConfigurationManager.AppSettings["width"]);
         private int imgheight = int.Parse(ConfigurationManager.AppSettings["height"]);
