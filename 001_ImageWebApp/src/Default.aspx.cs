@@ -145,6 +145,7 @@ namespace ImageWebApp
             catch (Exception ex)
             {
                 logger.ErrorException("分页查询出错", ex);
+                ShowAlertBox("查询出错...");
             }
 
             if (page2Show < totalPage)

@@ -6,6 +6,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Text;
 using System.Configuration;
+using System.Web;
 
 namespace ImageWebApp
 {
@@ -26,7 +27,7 @@ namespace ImageWebApp
             {
                 if (!string.IsNullOrEmpty(Request["err"]))
                 {
-                    Response.Write("图片不存在 - " + Request["err"]);
+                    Response.Write("图片不存在 - " + Server.HtmlEncode(Request["err"]));
                     return;
                 }
                 if (!string.IsNullOrEmpty(Request["img"]))
@@ -66,13 +67,15 @@ namespace ImageWebApp
                             Response.ClearContent();
                             Response.ContentType = "image/Png";
                             Response.BinaryWrite(ms.ToArray());
+                            Response.Flush();
+                            Response.SuppressContent = true;
                         }
                     }
                 }
                 else
                 {
                     Response.Write("<script language=javascript>");
-                    Response.Write("window.parent.idRight.location='" + imgUrl + "'");
+                    Response.Write("window.parent.idRight.location='" + HttpUtility.JavaScriptStringEncode(imgUrl) + "'");
                     Response.Write("</script>");
                 }
             }

@@ -162,7 +162,7 @@ namespace ImageWebApp
                         {
                             strTitle=dr["Awb"].ToString() ;
                             i++;
-                            strHawb=strHawb.Replace(strTitle,"");
+                            strHawb=System.Text.RegularExpressions.Regex.Replace(strHawb,"(?m)^[ \\t]*"+System.Text.RegularExpressions.Regex.Escape(strTitle)+"[ \\t]*(?=\\r|$)","");
                             strFileName = strTitle + " " + strType;
                             item.Text=strFileName;
                             item.Value="GetImage.aspx?img=" + myGetUrl(dr["FileName"].ToString());
@@ -196,6 +196,13 @@ namespace ImageWebApp
 
                 LabelInfo.Text= exc.Message;
                 return;
+            }
+            finally
+            {
+                if(oConn!=null && oConn.State!=System.Data.ConnectionState.Closed)
+                {
+                    oConn.Close();
+                }
             }
             strFileName = strHawb;
             strArry=strFileName.Split(System.Convert.ToChar(13));	

@@ -160,6 +160,13 @@ namespace ImageWebApp
                 LabelInfo.Text = "[mySearchImage]" + exc.Message;
                 return;
             }
+            finally
+            {
+                if (oConn != null && oConn.State != System.Data.ConnectionState.Closed)
+                {
+                    oConn.Close();
+                }
+            }
 
         }
 

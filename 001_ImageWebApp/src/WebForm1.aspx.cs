@@ -57,6 +57,8 @@ namespace ImageWebApp
                         Response.ClearContent();
                         Response.ContentType = "image/Png";
                         Response.BinaryWrite(ms.ToArray());
+                        Response.Flush();
+                        Response.SuppressContent = true;
                     }
                 }
             }
@@ -198,7 +200,7 @@ namespace ImageWebApp
             Graphics g = Graphics.FromImage(bitmap);
             g.DrawImage(pFrom, new Rectangle(0, 0, width, height), xflag, yflag, width, height, GraphicsUnit.Pixel);
 
-            Image backImage = Image.FromHbitmap(bitmap.GetHbitmap());
+            Image backImage = new Bitmap(bitmap);
             //释放资源
             bitmap.Dispose();
             g.Dispose();

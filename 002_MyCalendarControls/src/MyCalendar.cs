@@ -114,14 +114,14 @@ namespace MyCalendar.Controls
                                              this.UniqueID);
 
             buttonOnClickBuilder.Append("ifrm.style.position = 'absolute';");
-            buttonOnClickBuilder.Append("ifrm.style.top = posTop;");
+            buttonOnClickBuilder.Append("ifrm.style.top = posTop + 'px';");
             // Offsets the frame by the button's inline width so it opens to the right of the
             // button.
-            buttonOnClickBuilder.Append("ifrm.style.left = posLeft + btn.style.width;");
+            buttonOnClickBuilder.Append("ifrm.style.left = (posLeft + (parseInt(btn.style.width) || 0)) + 'px';");
             buttonOnClickBuilder.Append("ifrm.style.border = 0;");
-            buttonOnClickBuilder.Append("ifrm.style.width = 274;");
-            buttonOnClickBuilder.Append("ifrm.style.height = 235;");
-            buttonOnClickBuilder.Append("ifrm.style.borderWidth = 1;");
+            buttonOnClickBuilder.Append("ifrm.style.width = '274px';");
+            buttonOnClickBuilder.Append("ifrm.style.height = '235px';");
+            buttonOnClickBuilder.Append("ifrm.style.borderWidth = '1px';");
             buttonOnClickBuilder.Append("ifrm.style.borderStyle = 'solid';");
             buttonOnClickBuilder.Append("ifrm.style.borderColor = '#000';");
             buttonOnClickBuilder.Append("ifrm.frameborder = 0;");

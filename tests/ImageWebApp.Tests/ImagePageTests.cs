@@ -53,12 +53,14 @@ namespace ImageWebApp.Tests
 
             Assert.Contains($"window.parent.idRight.location='{w.Url(w.Awb, "B.jpg")}'", Text(site.Get($"GetImage.aspx?awb={w.Awb}&type=0")));
             Assert.Equal(w.Jpeg, site.Get(w.Url(w.Awb, "B.jpg")).Content.ReadAsByteArrayAsync().Result);
+            Assert.Contains("window.parent.idRight.location='a\\u0027b.jpg'", Text(site.Get("GetImage.aspx?img=a'b.jpg")));
         }
 
         [Fact]
         public void GetImageAnswersErrorsInText()
         {
             Assert.StartsWith("图片不存在 - x", Text(site.Get("GetImage.aspx?err=x")));
+            Assert.StartsWith("图片不存在 - a&amp;b", Text(site.Get("GetImage.aspx?err=a%26b")));
             Assert.StartsWith("查无记录", Text(site.Get($"GetImage.aspx?awb={Site.NewAwb()}&type=0")));
             Assert.StartsWith("查无记录", Text(site.Get($"GetImage.aspx?awb={w.Other}&type=1")));
         }
@@ -92,6 +94,11 @@ namespace ImageWebApp.Tests
                 Assert.Equal(new Size(640, 480), png.Size);
             }
 
+            var sessions = Site.Sessions();
+            site.PostBack(new Dictionary<string, string> { ["TextBoxHawb"] = w.Awb, ["ButtonSearch"] = "搜索" });
+            site.PostBack(new Dictionary<string, string> { ["TextBoxHawb"] = w.Awb, ["ButtonSearch"] = "搜索" });
+            Assert.Equal(sessions, Site.Sessions());
+
             site.PostBack(new Dictionary<string, string> { ["TextBoxHawb"] = " ", ["ButtonSearch"] = "搜索" });
             Assert.Equal("请先输入运单号！", site.Text("LabelInfo"));
             Assert.Empty(site.Options("ListResult"));
@@ -122,6 +129,11 @@ namespace ImageWebApp.Tests
             Assert.Equal("失败\r\n1", site.Text("LabelFailure"));
             Assert.Equal(unknown, site.Text("TextboxFailure").Trim());
             Assert.Contains("window.parent.idRight.location='GetImage.aspx?img=../Images/SZX/SZX02/B002/", site.Page);
+
+            var sessions = Site.Sessions();
+            site.PostBack(search);
+            site.PostBack(search);
+            Assert.Equal(sessions, Site.Sessions());
 
             search["CheckBoxYellow"] = null;
             site.PostBack(search);

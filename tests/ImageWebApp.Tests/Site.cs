@@ -122,6 +122,17 @@ namespace ImageWebApp.Tests
             }
         }
 
+        /// <summary>The database sessions open now: each connection that the program leaves open holds one.</summary>
+        public static int Sessions()
+        {
+            using (var conn = new SqlConnection(DbConnectionString))
+            using (var command = new SqlCommand("select count(*) from pg_stat_activity where datname = 'imagewebapp'", conn))
+            {
+                conn.Open();
+                return Convert.ToInt32(command.ExecuteScalar());
+            }
+        }
+
         /// <summary>A 640 x 480 scan: white, with a red block whose top left corner is at 50, 100 (the signature region's corner).</summary>
         public static byte[] Scan(ImageFormat format)
         {
