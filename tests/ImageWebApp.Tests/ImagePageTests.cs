@@ -82,7 +82,8 @@ namespace ImageWebApp.Tests
         public void SearchPageListsAWaybillsImagesAndShowsTheFirst()
         {
             site.Open("SearchPage.aspx");
-            site.PostBack(new Dictionary<string, string> { ["TextBoxHawb"] = w.Awb, ["ButtonSearch"] = "搜索" });
+            var search = new Dictionary<string, string> { ["TextBoxHawb"] = w.Awb, ["ButtonSearch"] = "搜索" };
+            site.PostBack(search);
 
             var first = "GetImage.aspx?img=" + w.Url(w.Awb, "B.jpg");
             var second = "GetImage.aspx?img=" + w.Url(w.Awb, "Y.tif");
@@ -95,8 +96,8 @@ namespace ImageWebApp.Tests
             }
 
             var sessions = Site.Sessions();
-            site.PostBack(new Dictionary<string, string> { ["TextBoxHawb"] = w.Awb, ["ButtonSearch"] = "搜索" });
-            site.PostBack(new Dictionary<string, string> { ["TextBoxHawb"] = w.Awb, ["ButtonSearch"] = "搜索" });
+            site.PostBack(search);
+            site.PostBack(search);
             Assert.Equal(sessions, Site.Sessions());
 
             site.PostBack(new Dictionary<string, string> { ["TextBoxHawb"] = " ", ["ButtonSearch"] = "搜索" });

@@ -126,7 +126,7 @@ namespace ImageWebApp.Tests
         public static int Sessions()
         {
             using (var conn = new SqlConnection(DbConnectionString))
-            using (var command = new SqlCommand("select count(*) from pg_stat_activity where datname = 'imagewebapp'", conn))
+            using (var command = new SqlCommand("select count(*) from pg_stat_activity where datname = current_database()", conn))
             {
                 conn.Open();
                 return Convert.ToInt32(command.ExecuteScalar());
