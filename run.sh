@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 ROOT=$PWD
-APP=$ROOT/001_ImageWebApp
+APP=$ROOT/ImageWebApp
 RUN=/tmp/imagewebapp
 PIDS=()
 PG_STARTED=

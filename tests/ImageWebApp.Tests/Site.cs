@@ -22,7 +22,7 @@ namespace ImageWebApp.Tests
     /// </summary>
     public class Site
     {
-        public static readonly string ImageRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../001_ImageWebApp/Images"));
+        public static readonly string ImageRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../ImageWebApp/Images"));
         const string DbConnectionString = "Data Source=127.0.0.1,1433;Initial Catalog=imagewebapp;User ID=imageweb;Password=imageweb;Encrypt=false";
         static int counter;
 
