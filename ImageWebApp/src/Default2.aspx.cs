@@ -125,9 +125,9 @@ namespace ImageWebApp
 
             try
             {
-                if (Session["MY_SESSION_KEY_QUERY_CONDITION"] != null)
+                if (Session[BllHelpers.SK_QUERY_CONDITION] != null)
                 {
-                    QueryCdtEntity queryCdt = Session["MY_SESSION_KEY_QUERY_CONDITION"] as QueryCdtEntity;
+                    QueryCdtEntity queryCdt = Session[BllHelpers.SK_QUERY_CONDITION] as QueryCdtEntity;
 
                     if (queryCdt != null)
                     {

@@ -79,7 +79,7 @@ namespace ImageWebApp
             queryCdt.QueryOrg = queryOrg;
             queryCdt.AwbType = awbType;
 
-            Session["MY_SESSION_KEY_QUERY_CONDITION"] = queryCdt;
+            Session[BllHelpers.SK_QUERY_CONDITION] = queryCdt;
 
             try
             {
