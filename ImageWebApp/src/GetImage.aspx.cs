@@ -32,13 +32,13 @@ namespace ImageWebApp
                 }
                 if (!string.IsNullOrEmpty(Request["img"]))
                 {
-                    ShowPartialImage((string)Request["img"]);
+                    ShowPartialImage(Request["img"]);
                     return;
                 }
 
                 if (!string.IsNullOrEmpty(Request["awb"]) && !string.IsNullOrEmpty(Request["type"]))
                 {
-                    var imgUrl = mySearchImage((string)Request["awb"], (string)Request["type"]);
+                    var imgUrl = mySearchImage(Request["awb"], Request["type"]);
                     ShowPartialImage(imgUrl);
                     return;
                 }
@@ -156,9 +156,7 @@ namespace ImageWebApp
 
         private string myGetUrl(string strFileName)
         {
-            var strURLFileName = strFileName;
-            strURLFileName = strURLFileName.Replace('\\', '/');
-            return this.UrlRoot + "/" + strURLFileName;
+            return this.UrlRoot + "/" + strFileName.Replace('\\', '/');
         }
 
         public void myWriteToLog(string strMessage)

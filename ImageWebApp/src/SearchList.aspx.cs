@@ -21,7 +21,7 @@ namespace ImageWebApp
         public string m_strTiffFileName="";
         protected void Page_Load(object sender, System.EventArgs e)
         {
-          if((!IsPostBack))
+          if(!IsPostBack)
             {
                 ListBoxSuccess.Attributes.Add("onchange", "ListResult_onchange()");
             
@@ -45,11 +45,7 @@ namespace ImageWebApp
 
         private string myGetUrl(string strFileName)
         {
-            string strUrl=strFileName;
-            string strRtn=UrlRoot;
-            strUrl=strFileName;
-            strUrl=strUrl.Replace('\\','/');
-            return strRtn + "/"+ strUrl;		
+            return UrlRoot + "/"+ strFileName.Replace('\\','/');
         }
 
         private string myGetFullFilePath(string strURLFile)

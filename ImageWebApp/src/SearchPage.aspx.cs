@@ -29,7 +29,7 @@ namespace ImageWebApp
         /// <param name="e"></param>
         protected void Page_Load(object sender, System.EventArgs e)
         {
-            if ((!IsPostBack))
+            if (!IsPostBack)
             {
                 //设置列表的单选界面的事件句柄
                 ListResult.Attributes.Add("onchange", "ListResult_onchange()");
@@ -77,11 +77,7 @@ namespace ImageWebApp
 
         private string myGetUrl(string strFileName)
         {
-            string strUrl = strFileName;
-            string strRtn = UrlRoot;
-            strUrl = strFileName;
-            strUrl = strUrl.Replace('\\', '/');
-            return strRtn + "/" + strUrl;
+            return UrlRoot + "/" + strFileName.Replace('\\', '/');
 
         }
 

@@ -76,8 +76,7 @@ namespace MyCalendar.Controls
         {
             get
             {
-                string path = ResolveUrl("~/Common/calendar.htm");
-                return path;
+                return ResolveUrl("~/Common/calendar.htm");
             }
         }
 
